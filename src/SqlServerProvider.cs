@@ -154,7 +154,7 @@ namespace QuaraNo.Orm.SqlServer
             {
                 this.UpdateCommandTimeout(connection, cmd, commandTimeout);
                 cmd.CommandText = string.Format("select count(*) from ({0}) willowtmpcntquery", cmd.CommandText);
-                cmd.Connection = connection;
+                cmd.Connection = (SqlConnection)connection;
                 if (query2.SqlDebug || this.Settings.DebugSql)
                 {
                     this.DebugCommand(cmd);
