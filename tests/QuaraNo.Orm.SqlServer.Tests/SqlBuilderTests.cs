@@ -33,9 +33,9 @@ namespace QuaraNo.Orm.SqlServer.Tests
         [Fact]
         public void InsertLeavesOutTheIdentityAndWritesNullAsLiteral()
         {
-            var row = t.NewPerson("Ann", 30);
+            var row = TestTables.NewPerson("Ann", 30);
 
-            var command = new SqlInsertCommand(provider, t.Person, row.Values).BuildCommand();
+            var command = new SqlInsertCommand(provider, TestTables.Shared.Person, row.Values).BuildCommand();
 
             Assert.Equal("INSERT INTO [Person] ([Person].[Name], [Person].[Age], [Person].[ParentId]) VALUES (@par0, @par1, null)", command.CommandText);
             Assert.Equal(new object[] { "Ann", 30 }, command.Parameters.Cast<SqlParameter>().Select(p => p.Value));
@@ -44,7 +44,7 @@ namespace QuaraNo.Orm.SqlServer.Tests
         [Fact]
         public void UpdateWritesOnlyDirtyFields()
         {
-            var values = new TestTables.Row(t.Person).Values;
+            var values = new FieldValueCollection(t.Person);
             values[t.Age].Value = 31;
             var query = new Query().SetTable(t.Person).AddCondition(new Condition(t.PersonId, ConditionType.EqualTo, 7));
 

@@ -1,13 +1,16 @@
 using QuaraNo.Orm.Entities;
+using Xunit;
 
 namespace QuaraNo.Orm.SqlServer.Tests
 {
     /// <summary>
     /// The tables the tests use: Person, with a parent link to itself, and Pet, owned by a Person.
-    /// Each call makes new metadata, so that no test sees another's changes.
+    /// Each instance is new metadata, for a test that changes it; the entities use Shared.
     /// </summary>
     public class TestTables
     {
+        public static readonly TestTables Shared = new TestTables();
+
         public MetaDataTable Person { get; } = new MetaDataTable("Person");
         public MetaDataField PersonId { get; } = new MetaDataField("Id", typeof(int), true, true, true);
         public MetaDataField Name { get; } = new MetaDataField("Name", typeof(string), false, true, false) { Length = 50 };
@@ -33,15 +36,47 @@ namespace QuaraNo.Orm.SqlServer.Tests
         /// <summary>
         /// A new Person row with its values set.
         /// </summary>
-        public Row NewPerson(string name, int? age, int? parentId = null)
+        public static Person NewPerson(string name, int? age, int? parentId = null)
         {
-            var row = new Row(Person);
-            row[Name] = name;
-            row[Age] = age;
-            row[ParentId] = parentId;
+            var row = new Person();
+            var t = Shared;
+            row[t.Name] = name;
+            row[t.Age] = age;
+            row[t.ParentId] = parentId;
             return row;
         }
 
-        public class Row(iMetaDataTable table) : Entity(table);
+
+        /// <summary>
+        /// Creates Person and Pet anew in the provider's database: Ann, her child Bob, his child
+        /// Cid; Ann owns Rex and Tom, Bob owns Kit.
+        /// </summary>
+        public static Person[] Seed(SqlServerProvider provider, System.Data.IDbConnection conn)
+        {
+            var t = Shared;
+            Assert.True(provider.CreateTableFromMetaData(conn, t.Person, true).OK);
+            Assert.True(provider.CreateTableFromMetaData(conn, t.Pet, true).OK);
+            var people = new List<Person>();
+            foreach (var (name, age) in new[] { ("Ann", 70), ("Bob", 40), ("Cid", 10) })
+            {
+                var person = NewPerson(name, age, (int?)people.LastOrDefault()?[t.PersonId]);
+                Assert.True(provider.Save(conn, null, person).OK);
+                people.Add(person);
+            }
+
+            foreach (var (owner, name) in new[] { (0, "Rex"), (0, "Tom"), (1, "Kit") })
+            {
+                var pet = new Pet();
+                pet[t.Owner] = people[owner][t.PersonId];
+                pet[t.PetName] = name;
+                Assert.True(provider.Save(conn, null, pet).OK);
+            }
+
+            return people.ToArray();
+        }
     }
+
+    public class Person() : Entity(TestTables.Shared.Person);
+
+    public class Pet() : Entity(TestTables.Shared.Pet);
 }

@@ -1,0 +1,225 @@
+using System.Data.SqlClient;
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
+
+namespace QuaraNo.Orm.SqlServer.Tests
+{
+    /// <summary>
+    /// The provider's query, save, update, delete, raw SQL and transaction jobs against the stand-in.
+    /// </summary>
+    [Collection("StandIn")]
+    public class ProviderJobTests : IDisposable
+    {
+        private readonly TestTables t = TestTables.Shared;
+        private readonly SqlServerProvider provider;
+        private readonly SqlConnection conn;
+        private readonly Person[] people;
+
+        public ProviderJobTests(StandInFixture standIn)
+        {
+            provider = standIn.Provider("jobs");
+            conn = provider.Connection;
+            people = TestTables.Seed(provider, conn);
+        }
+
+        public void Dispose()
+        {
+            conn.Dispose();
+        }
+
+        private List<string> Names(Query query)
+        {
+            return provider.FetchCollection<Person>(conn, null, query).Select(p => (string)p[t.Name]).ToList();
+        }
+
+        [Fact]
+        public void TestConnectionIsOkOnlyWhenTheServerListens()
+        {
+            Assert.True(provider.TestConnection().OK);
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var down = new SqlServerProvider { Settings = new ProviderSettings { ConnectionString = $"Server=127.0.0.1,{port};Database=x;User Id=sa;Password=x;Encrypt=false;Connect Timeout=3" } };
+            var result = down.TestConnection();
+            Assert.False(result.OK);
+            Assert.IsType<SqlException>(result.Ex);
+            Assert.Equal("Test connection failed", result.Error);
+        }
+
+        [Fact]
+        public void FetchEntityGivesTheRowWithItsValuesNotDirty()
+        {
+            var query = new Query().SetTable(t.Person).AddCondition(new Condition(t.Name, ConditionType.EqualTo, "bob"));
+
+            var bob = provider.FetchEntity<Person>(conn, null, query);
+
+            Assert.Equal(new object[] { people[1][t.PersonId], "Bob", 40, people[0][t.PersonId] }, bob.Values.Select(v => v.Value));
+            Assert.False(bob.Values.IsDirty);
+            Assert.Null(provider.FetchEntity<Person>(conn, null, new Query().SetTable(t.Person).AddCondition(new Condition(t.Age, ConditionType.EqualTo, 1))));
+        }
+
+        [Fact]
+        public void FetchCollectionFollowsConditionOrderLimitAndJoin()
+        {
+            var query = new Query().SetTable(t.Person).AddCondition(new Condition(t.Age, ConditionType.HigherThan, 5));
+            query.OrderBy = new OrderByCollection(t.Age, OrderByDirection.DESC);
+            query.Limit = new Limit(1, 1);
+            Assert.Equal(["Bob"], Names(query));
+
+            var joined = new Query().SetTable(t.Person).AddCondition(new Condition(t.PetName, ConditionType.EqualTo, "Kit"));
+            joined.Joins.Add(new Join(JoinType.INNER, t.Owner, t.PersonId));
+            Assert.Equal(["Bob"], Names(joined));
+        }
+
+        [Fact]
+        public void FetchWithCallbackConvertsAggregationsAndConversions()
+        {
+            var query = new Query().SetTable(t.Person);
+            var count = new MetaDataFieldWithAggregation(t.PetName, FieldAggregation.COUNT);
+            var orphan = new MetaDataFieldWithConversion(t.ParentId, FieldConversion.IsNull);
+            query.Fields.AddRange([t.Name, count, orphan]);
+            query.Joins.Add(new Join(JoinType.LEFT, t.Owner, t.PersonId));
+            query.GroupBy.Add(t.Name);
+            query.GroupBy.Add(t.ParentId);
+            query.OrderBy = new OrderByCollection(t.Name);
+            var rows = new List<object[]>();
+
+            provider.FetchWithCallback(conn, null, query, (index, row) => rows.Add([index, row[t.Name], row[count], row[orphan]]));
+
+            Assert.Equal([[0, "Ann", 2, true], [1, "Bob", 1, false], [2, "Cid", 0, false]], rows);
+        }
+
+        private class Summary
+        {
+            public string Title { get; set; }
+            public long Years { get; set; }
+        }
+
+        [Fact]
+        public void FetchProjectionMapsFieldsOntoProperties()
+        {
+            var mapping = new EntityProjectorMapping<Summary> { { t.Name, nameof(Summary.Title) }, { t.Age, nameof(Summary.Years) } };
+            var query = new Query().SetTable(t.Person).AddCondition(new Condition(t.Age, ConditionType.LowerThan, 50));
+            query.OrderBy = new OrderByCollection(t.Age);
+
+            var result = provider.FetchProjection(conn, null, mapping, query);
+
+            Assert.Equal(["Cid:10", "Bob:40"], result.Select(s => $"{s.Title}:{s.Years}"));
+        }
+
+        [Fact]
+        public void FetchListSingleFieldGivesOneFieldsValues()
+        {
+            var query = new Query().SetTable(t.Person);
+            query.OrderBy = new OrderByCollection(t.Age);
+
+            Assert.Equal([10, 40, 70], provider.FetchListSingleField<int>(conn, null, t.Age, query));
+        }
+
+        [Fact]
+        public void GetCountCountsRowsAndLeavesTheQueryAsItWas()
+        {
+            var query = new Query().SetTable(t.Person).AddCondition(new Condition(t.Age, ConditionType.HigherThanOrEqual, 40));
+            query.Fields.Add(t.Name);
+            var order = query.OrderBy = new OrderByCollection(t.Name);
+
+            Assert.Equal(2, provider.GetCount(conn, null, query));
+            Assert.Equal([t.Name], query.Fields);
+            Assert.Same(order, query.OrderBy);
+        }
+
+        [Fact]
+        public void RecursiveListWalksUpTheParentLink()
+        {
+            var names = provider.RecursiveList<string>(conn, t.Name, t.PersonId, t.ParentId, t.PersonId, people[2][t.PersonId]);
+
+            Assert.Equal(["Cid", "Bob", "Ann"], names);
+        }
+
+        [Fact]
+        public void SaveInsertsANewEntityAndUpdatesAFetchedOne()
+        {
+            var dan = TestTables.NewPerson("Dan", 5);
+            Assert.True(provider.Save(conn, null, dan).OK);
+            Assert.Equal(4, dan[t.PersonId]);
+            Assert.False(dan.Values.IsDirty);
+
+            dan[t.Age] = 6;
+            var update = provider.Save(conn, null, dan);
+            Assert.True(update.OK);
+            Assert.Equal(1, update.AffectedRows);
+            var query = new Query().SetTable(t.Person).AddCondition(new Condition(t.Name, ConditionType.EqualTo, "Dan"));
+            Assert.Equal(6, provider.FetchEntity<Person>(conn, null, query)[t.Age]);
+            Assert.Equal(4, provider.GetCount(conn, null, new Query().SetTable(t.Person)));
+        }
+
+        [Fact]
+        public void UpdateChangesTheRowsThatMatch()
+        {
+            var values = new FieldValueCollection { new FieldValue(t.Age) { Value = 1 } };
+            var byConditions = provider.Update(conn, null, t.Person, new ConditionCollection(new Condition(t.Age, ConditionType.HigherThan, 30)), values);
+            Assert.True(byConditions.OK);
+            Assert.Equal(2, byConditions.AffectedRows);
+
+            var query = new Query().SetTable(t.Person).AddCondition(new Condition(t.Name, ConditionType.EqualTo, "Cid"));
+            Assert.Equal(1, provider.Update(conn, null, query, values).AffectedRows);
+            Assert.Equal([1, 1, 1], provider.FetchListSingleField<int>(conn, null, t.Age, new Query().SetTable(t.Person)));
+        }
+
+        [Fact]
+        public void DeleteRemovesMatchingRowsAndNothingWithoutConditions()
+        {
+            var byConditions = provider.Delete(conn, null, t.Pet, new ConditionCollection(new Condition(t.PetName, ConditionType.Like, "%o%")));
+            Assert.True(byConditions.OK);
+            Assert.Equal(1, byConditions.AffectedRows);
+            Assert.Equal(1, provider.Delete(conn, null, new Query().SetTable(t.Pet).AddCondition(new Condition(t.PetName, ConditionType.EqualTo, "Rex"))).AffectedRows);
+
+            var none = provider.Delete(conn, null, t.Pet, new ConditionCollection());
+            Assert.False(none.OK);
+            Assert.Equal(0, none.AffectedRows);
+            Assert.Equal(1, provider.GetCount(conn, null, new Query().SetTable(t.Pet)));
+        }
+
+        [Fact]
+        public void ExecuteQueryRunsSqlAndKeepsTheErrorOfAFailingStatement()
+        {
+            Assert.True(provider.ExecuteQuery(conn, "DELETE FROM Pet").OK);
+            Assert.True(provider.ExecuteQuery(conn, "INSERT INTO Pet (PersonId, Name) VALUES (@owner, @name)", new Dictionary<string, object> { { "@owner", 1 }, { "@name", "Max" } }).OK);
+            Assert.Equal(["Max"], provider.FetchListSingleField<string>(conn, null, t.PetName, new Query().SetTable(t.Pet)));
+
+            var failed = provider.ExecuteQuery(conn, "DELETE FROM NoSuchTable");
+            Assert.False(failed.OK);
+            Assert.Contains("NoSuchTable", failed.Error);
+            Assert.Equal("DELETE FROM NoSuchTable", failed.Sql);
+        }
+
+        [Fact]
+        public void TransactionsCommitOrRollBackTheirWork()
+        {
+            Assert.Same(conn, provider.TransactionStart(conn));
+            provider.ExecuteQuery(conn, "DELETE FROM Pet WHERE Name = 'Rex'");
+            Assert.True(provider.TransactionRollback(conn).OK);
+            Assert.Equal(3, provider.GetCount(conn, null, new Query().SetTable(t.Pet)));
+
+            provider.TransactionStart(conn);
+            provider.ExecuteQuery(conn, "DELETE FROM Pet WHERE Name = 'Rex'");
+            Assert.True(provider.TransactionCommit(conn).OK);
+            using var other = provider.Connection;
+            Assert.Equal(2, provider.GetCount(other, null, new Query().SetTable(t.Pet)));
+        }
+
+        [Fact]
+        public void CreateSelectCommandBuildsTheQuerysCommand()
+        {
+            var query = new Query().SetTable(t.Pet).AddCondition(new Condition(t.PetName, ConditionType.EqualTo, "Kit"));
+
+            var command = provider.CreateSelectCommand(query);
+
+            Assert.Equal("SELECT [Pet].[Id] as _fld1, [Pet].[PersonId] as _fld2, [Pet].[Name] as _fld3 FROM [Pet] WHERE [Pet].[Name]=@par0", command.CommandText);
+            Assert.Equal("Kit", ((SqlParameter)command.Parameters[0]).Value);
+        }
+    }
+}
