@@ -28,13 +28,13 @@ namespace QuaraNo.Orm.SqlServer
         }
 
         /// <summary>
-        /// The column schema is fetched and then discarded, so this method returns nothing.
+        /// The column schema of the table, one row per column.
         /// </summary>
-        public void GetTableDescription(IDbConnection connection, string tablename)
+        public DataTable GetTableDescription(IDbConnection connection, string tablename)
         {
             if (connection.State != ConnectionState.Open)
                 connection.Open();
-            ((SqlConnection)connection).GetSchema("Columns", [null, null, tablename, null]);
+            return ((SqlConnection)connection).GetSchema("Columns", [null, null, tablename, null]);
         }
 
         /// <summary>

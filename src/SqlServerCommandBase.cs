@@ -146,8 +146,8 @@ namespace QuaraNo.Orm.SqlServer
         /// <exception cref="Exception"></exception>
         protected string ParseJoin(SqlCommand command, iMetaDataTable Table, JoinCollection JoinColl)
         {
-            // Holds the base table. It is never added to afterwards, so every Join below picks its
-            // table by checking against the query's root table only.
+            // Holds the tables already in the query; each joined table is added to it, so a later
+            // Join picks its table against all of them.
             var before = new List<iMetaDataTable> { Table };
             StringBuilder sql = new StringBuilder();
             if (JoinColl != null)
@@ -209,6 +209,7 @@ namespace QuaraNo.Orm.SqlServer
 
                         string cond = ParseConditions(command, localconds);
                         sql.Append(" ON (").Append(cond).Append(")");
+                        before.Add(table);
                         continue;
                     }
 
@@ -226,10 +227,9 @@ namespace QuaraNo.Orm.SqlServer
                         }
                         else
                         {
-                            // For a plain table this always quotes Column1's table, even when the
-                            // check above picked Column2's table.
-                            sql.Append(Quote(join.Column1.Parent)).Append(" ");
+                            sql.Append(Quote(jointable)).Append(" ");
                         }
+                        before.Add(jointable);
                         
                         // Renders "ON a.x = b.y" with Column2 on the left. Both sides use
                         // table-qualified names unless a field is an alias field.
@@ -995,17 +995,8 @@ namespace QuaraNo.Orm.SqlServer
                         return Quote(entityField.Field);
                     if (type.HasInterface(typeof(iMetaDataField)))
                         return Quote((iMetaDataField)value);
-                    // Other objects are sent as a string parameter containing surrounding quote
-                    // characters, e.g. 'abc' including the quotes. The culture argument is an
-                    // unused format argument.
-                    return AddParameter(command, string.Format("'{0}'", value, CultureInfo.InvariantCulture));
-
-                case TypeCode.Empty:
-                case TypeCode.Char:
-                case TypeCode.String:
-                    // Strings are also sent with quote characters and then escaped, so the stored
-                    // parameter text includes the quotes.
-                    return AddParameter(command, string.Format("'{0}'", value, CultureInfo.InvariantCulture).Escape());
+                    // Other objects, such as a Guid, go in as they are, like every other value.
+                    return AddParameter(command, value);
 
                 default:
                     return AddParameter(command, value);

@@ -49,14 +49,6 @@ namespace QuaraNo.Common
         }
 
         /// <summary>
-        /// Doubles single quotes, as a quoted SQL text needs.
-        /// </summary>
-        public static string Escape(this string text)
-        {
-            return text.Replace("'", "''");
-        }
-
-        /// <summary>
         /// Splits a text on the separator, trims the pieces and leaves out the empty ones.
         /// </summary>
         public static string[] BreakIntoSegments(this string text, char separator)

@@ -112,9 +112,9 @@ public static class iDBProviderExtensions
                 // again.
                 parameter.Name = reader.GetString(parameterNameOrdinal).NormalizeStoredProcedureName();
                 parameter.DataType = reader.GetString(dataTypeOrdinal);
-                // Enum.Parse throws on any TYPE_NAME that has no SqlDbType member of the same
-                // name, ignoring case, so one such parameter aborts the whole schema read.
-                parameter.dbType = (SqlDbType)Enum.Parse(typeof(SqlDbType), parameter.DataType, true);
+                // A TYPE_NAME with no SqlDbType member of the same name, ignoring case (numeric,
+                // for one), leaves dbType null.
+                parameter.dbType = Enum.TryParse(parameter.DataType, true, out SqlDbType dbType) ? dbType : null;
                 parameter.ValueType = SqlServerProvider.ConvertFieldType(parameter.DataType);
                 parameter.Nullable = reader.GetBoolean(isNullableOrdinal);
 

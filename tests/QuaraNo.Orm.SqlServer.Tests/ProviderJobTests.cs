@@ -92,6 +92,35 @@ namespace QuaraNo.Orm.SqlServer.Tests
             Assert.Equal([[0, "Ann", 2, true], [1, "Bob", 1, false], [2, "Cid", 0, false]], rows);
         }
 
+        [Fact]
+        public void ExpressionValuesAreSentAsTheyAre()
+        {
+            var label = new SqlExpression("label", typeof(string)).Concat(t.Name, " is ", t.Age);
+            var query = new Query().SetTable(t.Person).AddCondition(new Condition(t.Name, ConditionType.EqualTo, "Ann"));
+            query.Fields.Add(label);
+            var labels = new List<object>();
+
+            provider.FetchWithCallback(conn, null, query, (index, row) => labels.Add(row[label]));
+
+            Assert.Equal(["Ann is 70"], labels);
+        }
+
+        [Fact]
+        public void JoinsPickTheTableNotYetInTheQuery()
+        {
+            var keyFirst = new Query().SetTable(t.Person).AddCondition(new Condition(t.PetName, ConditionType.EqualTo, "Kit"));
+            keyFirst.Joins.Add(new Join(JoinType.INNER, t.PersonId, t.Owner));
+            Assert.Equal(["Bob"], Names(keyFirst));
+
+            var toy = new MetaDataTable("Toy") { new MetaDataField("Id", typeof(int), true, true, true), new MetaDataField("PetId", typeof(int)), new MetaDataField("Name", typeof(string)) { Length = 20 } };
+            Assert.True(provider.CreateTableFromMetaData(conn, toy, true).OK);
+            provider.ExecuteQuery(conn, "INSERT INTO Toy (PetId, Name) VALUES (3, 'Ball')");
+            var chain = new Query().SetTable(t.Person).AddCondition(new Condition(toy["Name"], ConditionType.EqualTo, "Ball"));
+            chain.Joins.Add(new Join(JoinType.INNER, t.Owner, t.PersonId));
+            chain.Joins.Add(new Join(JoinType.INNER, t.PetId, toy["PetId"]));
+            Assert.Equal(["Bob"], Names(chain));
+        }
+
         private class Summary
         {
             public string Title { get; set; }
