@@ -1,3 +1,4 @@
+using QuaraNo.Orm.Entities;
 using System.Data.SqlClient;
 using System.Net;
 using System.Net.Sockets;
@@ -185,6 +186,48 @@ namespace QuaraNo.Orm.SqlServer.Tests
             Assert.Equal(4, provider.GetCount(conn, null, new Query().SetTable(t.Person)));
         }
 
+        public enum Colour
+        {
+            Red,
+            Green,
+        }
+
+        public class Sample() : Entity(SampleTable);
+
+        private static readonly MetaDataTable SampleTable = new MetaDataTable("Sample")
+        {
+            new MetaDataField("Id", typeof(long), true, true, true),
+            new MetaDataField("Flag", typeof(bool)),
+            new MetaDataField("Small", typeof(byte)),
+            new MetaDataField("Short", typeof(short)),
+            new MetaDataField("Real", typeof(double)),
+            new MetaDataField("Single", typeof(float)),
+            new MetaDataField("Money", typeof(decimal)),
+            new MetaDataField("When", typeof(DateTime)),
+            new MetaDataField("Key", typeof(Guid)),
+            new MetaDataField("Colour", typeof(Colour)),
+            new MetaDataField("Text", typeof(string)) { Length = 10000 },
+            new MetaDataField("Missing", typeof(string)) { Length = 10 },
+        };
+
+        [Fact]
+        public void SaveAndFetchKeepEveryFieldType()
+        {
+            Assert.True(provider.CreateTableFromMetaData(conn, SampleTable, true).OK);
+            var values = new object[] { true, (byte)7, (short)-300, 2.5, 1.5f, 12m, new DateTime(2024, 2, 29, 13, 45, 10), Guid.NewGuid(), Colour.Green, new string('x', 5000), null };
+            var sample = new Sample();
+            for (int i = 0; i < values.Length; i++)
+            {
+                sample[SampleTable.ElementAt(i + 1)] = values[i];
+            }
+
+            Assert.True(provider.Save(conn, null, sample).OK);
+            var query = new Query().SetTable(SampleTable).AddCondition(new Condition(SampleTable["Key"], ConditionType.EqualTo, values[7]));
+            var read = provider.FetchEntity<Sample>(conn, null, query);
+
+            Assert.Equal([1L, .. values], read.Values.Select(v => v.Value));
+        }
+
         [Fact]
         public void UpdateChangesTheRowsThatMatch()
         {
@@ -238,6 +281,13 @@ namespace QuaraNo.Orm.SqlServer.Tests
             Assert.True(provider.TransactionCommit(conn).OK);
             using var other = provider.Connection;
             Assert.Equal(2, provider.GetCount(other, null, new Query().SetTable(t.Pet)));
+
+            // A connection closed in a transaction goes back to the pool, and is reset when taken again.
+            provider.TransactionStart(other);
+            provider.ExecuteQuery(other, "DELETE FROM Pet");
+            other.Close();
+            using var reused = provider.Connection;
+            Assert.Equal(2, provider.GetCount(reused, null, new Query().SetTable(t.Pet)));
         }
 
         [Fact]
