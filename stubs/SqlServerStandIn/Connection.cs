@@ -120,7 +120,7 @@ namespace SqlServerStandIn
                 }
 
                 results.Add(Execute(sql, parameters));
-                var written = Regex.Match(sql, @"^\s*(?:INSERT\s+INTO|UPDATE|DELETE\s+FROM)\s+(\S+)", Options);
+                var written = Regex.Match(sql, @"^\s*(?:INSERT\s+INTO|UPDATE|DELETE\s+FROM)\s+([^\s(]+)", Options);
                 if (written.Success)
                 {
                     _database.LastWrites[TSqlTranslator.Unquote(written.Groups[1].Value)] = DateTime.Now;

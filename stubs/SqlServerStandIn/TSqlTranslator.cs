@@ -26,7 +26,7 @@ namespace SqlServerStandIn
             (new Regex(@"\b(?:NON)?CLUSTERED\s+", Options), ""),
         ];
 
-        private static readonly Regex Literal = new(@"N?'(?:[^']|'')*'", Options);
+        private static readonly Regex Literal = new(@"(?:(?<!\w)N)?'(?:[^']|'')*'", Options);
         private static readonly Regex Masked = new("\u0001(\\d+)\u0001", Options);
         private static readonly Regex Top = new(@"^\s*SELECT\s+TOP\s*\(?\s*(\d+)\s*\)?\s+", Options);
         private static readonly Regex InsertColumns = new(@"^(\s*INSERT\s+INTO\s+\S+\s*\()([^)]*)", Options);

@@ -45,7 +45,16 @@ namespace SqlServerStandIn
                                 SendResults(_connection.ExecuteBatch(Text(payload, AllHeadersLength(payload)), []), false);
                                 break;
                             case Rpc:
-                                RunRpc(payload);
+                                try
+                                {
+                                    RunRpc(payload);
+                                }
+                                catch (NotSupportedException ex)
+                                {
+                                    // A call the stand-in cannot read is refused, not dropped.
+                                    SendResults(([], ex), true);
+                                }
+
                                 break;
                             case Attention:
                                 Send(Done(0xFD, DoneAttention, 0, 0));

@@ -73,6 +73,16 @@ namespace QuaraNo.Orm.SqlServer.Tests
             var joined = new Query().SetTable(t.Person).AddCondition(new Condition(t.PetName, ConditionType.EqualTo, "Kit"));
             joined.Joins.Add(new Join(JoinType.INNER, t.Owner, t.PersonId));
             Assert.Equal(["Bob"], Names(joined));
+
+            var onCondition = new Query().SetTable(t.Person).AddCondition(new Condition(t.PetName, ConditionType.EqualTo, "Rex"));
+            onCondition.Joins.Add(new QueryConditionJoin(JoinType.INNER, t.Pet, new ConditionFieldEqual(t.Owner, ConditionType.EqualTo, t.PersonId)));
+            Assert.Equal(["Ann"], Names(onCondition));
+
+            var pets = new Query().SetTable(t.Pet).AddCondition(new Condition(t.PetName, ConditionType.EqualTo, "Tom"));
+            pets.Fields.Add(t.Owner);
+            var onSubquery = new Query().SetTable(t.Person);
+            onSubquery.Joins.Add(new QueryJoin(JoinType.INNER, pets, t.Owner, t.PersonId));
+            Assert.Equal(["Ann"], Names(onSubquery));
         }
 
         [Fact]
