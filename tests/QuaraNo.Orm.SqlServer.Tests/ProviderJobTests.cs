@@ -59,6 +59,9 @@ namespace QuaraNo.Orm.SqlServer.Tests
 
             Assert.Equal(new object[] { people[1][t.PersonId], "Bob", 40, people[0][t.PersonId] }, bob.Values.Select(v => v.Value));
             Assert.False(bob.Values.IsDirty);
+
+            query.Fields.Add(new MetaDataAliasField("nick", t.Name));
+            Assert.Equal("Bob", provider.FetchEntity<Person>(conn, null, query)[t.Name]);
             Assert.Null(provider.FetchEntity<Person>(conn, null, new Query().SetTable(t.Person).AddCondition(new Condition(t.Age, ConditionType.EqualTo, 1))));
         }
 
