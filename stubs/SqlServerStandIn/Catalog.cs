@@ -193,7 +193,7 @@ namespace SqlServerStandIn
                 list = list[1..^1];
             }
 
-            foreach (var text in SplitTopLevel(list))
+            foreach (var text in TSqlTranslator.Split(list, ','))
             {
                 var p = Regex.Match(text.Trim(), @"^(@\w+)\s+(\w+\s*(?:\([^)]*\))?)\s*(?:=\s*(\S+))?\s*(OUT|OUTPUT)?$", Options);
                 if (!p.Success)
@@ -271,7 +271,7 @@ namespace SqlServerStandIn
         /// </summary>
         private static List<Parameter> Arguments(string text, List<Parameter> parameters)
         {
-            return SplitTopLevel(text).Select(argument =>
+            return TSqlTranslator.Split(text, ',').Select(argument =>
             {
                 var m = Regex.Match(argument.Trim(), @"^(@\w+)\s*=\s*(.+)$", Options);
                 return m.Success ? new Parameter(m.Groups[1].Value, Literal(m.Groups[2].Value, parameters)) : new Parameter(null, Literal(argument, parameters));

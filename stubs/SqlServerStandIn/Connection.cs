@@ -209,7 +209,7 @@ namespace SqlServerStandIn
             var indexes = Execute("SELECT sql FROM sqlite_schema WHERE type = 'index' AND tbl_name = @name COLLATE NOCASE AND sql IS NOT NULL", [new Parameter("@name", table)]).Rows.Select(r => (string)r[0]).ToList();
             var column = TSqlTranslator.Unquote(Regex.Match(definition, @"^(\[[^\]]+\]|\S+)").Value);
             int open = create.IndexOf('('), close = create.LastIndexOf(')');
-            var definitions = SplitTopLevel(create[(open + 1)..close])
+            var definitions = TSqlTranslator.Split(create[(open + 1)..close], ',')
                 .Select(d => TSqlTranslator.Unquote(Regex.Match(d.Trim(), @"^(\[[^\]]+\]|""[^""]+""|\S+)").Value).Trim('"').Equals(column, StringComparison.OrdinalIgnoreCase)
                     ? TSqlTranslator.Translate(definition) : d.Trim());
             var names = string.Join(", ", Execute("SELECT name FROM pragma_table_info(@name)", [new Parameter("@name", table)]).Rows.Select(r => TSqlTranslator.Quote((string)r[0])));
@@ -230,48 +230,6 @@ namespace SqlServerStandIn
                 Run("RELEASE standin_alter");
                 throw;
             }
-        }
-
-        /// <summary>
-        /// Splits on the commas outside parentheses, brackets and texts.
-        /// </summary>
-        private static List<string> SplitTopLevel(string text)
-        {
-            var parts = new List<string>();
-            int depth = 0, start = 0;
-            char quote = '\0';
-            for (int i = 0; i < text.Length; i++)
-            {
-                char c = text[i];
-                if (quote != '\0')
-                {
-                    quote = c == quote ? '\0' : quote;
-                }
-                else if (c == '\'' || c == '"')
-                {
-                    quote = c;
-                }
-                else if (c == '[')
-                {
-                    quote = ']';
-                }
-                else if (c == '(')
-                {
-                    depth++;
-                }
-                else if (c == ')')
-                {
-                    depth--;
-                }
-                else if (c == ',' && depth == 0)
-                {
-                    parts.Add(text[start..i]);
-                    start = i + 1;
-                }
-            }
-
-            parts.Add(text[start..]);
-            return parts.Where(p => !string.IsNullOrWhiteSpace(p)).ToList();
         }
 
         public void Dispose()

@@ -1,5 +1,4 @@
 // A stand-in for SQL Server: turns the T-SQL the provider and SqlClient send into SQLite's SQL.
-using System.Text;
 using System.Text.RegularExpressions;
 
 namespace SqlServerStandIn
@@ -34,21 +33,20 @@ namespace SqlServerStandIn
         private static readonly Regex UpdateTarget = new(@"^\s*UPDATE\s+(\[[^\]]+\]|\w+)", Options);
 
         /// <summary>
-        /// Splits a batch on the semicolons outside texts and brackets; empty statements are left out.
+        /// Splits on the separator where it stands outside texts, brackets and parentheses; empty
+        /// pieces are left out. A batch splits into statements on ';', a list into items on ','.
         /// </summary>
-        public static List<string> Split(string batch)
+        public static List<string> Split(string text, char separator = ';')
         {
-            var statements = new List<string>();
-            var current = new StringBuilder();
+            var parts = new List<string>();
+            int depth = 0, start = 0;
             char quote = '\0';
-            foreach (char c in batch)
+            for (int i = 0; i < text.Length; i++)
             {
+                char c = text[i];
                 if (quote != '\0')
                 {
-                    if (c == quote)
-                    {
-                        quote = '\0';
-                    }
+                    quote = c == quote ? '\0' : quote;
                 }
                 else if (c == '\'' || c == '"')
                 {
@@ -58,18 +56,19 @@ namespace SqlServerStandIn
                 {
                     quote = ']';
                 }
-                else if (c == ';')
+                else if (c == '(' || c == ')')
                 {
-                    statements.Add(current.ToString());
-                    current.Clear();
-                    continue;
+                    depth += c == '(' ? 1 : -1;
                 }
-
-                current.Append(c);
+                else if (c == separator && depth == 0)
+                {
+                    parts.Add(text[start..i]);
+                    start = i + 1;
+                }
             }
 
-            statements.Add(current.ToString());
-            return statements.Where(s => !string.IsNullOrWhiteSpace(s)).ToList();
+            parts.Add(text[start..]);
+            return parts.Where(p => !string.IsNullOrWhiteSpace(p)).ToList();
         }
 
         /// <summary>
