@@ -42,27 +42,19 @@ namespace SqlServerStandIn
         /// </summary>
         public (List<Result>, Exception) ExecuteBatch(string sql, List<Parameter> parameters)
         {
-            var results = new List<Result>();
-            try
+            return Collect(results =>
             {
                 if (Regex.IsMatch(sql, @"^\s*CREATE\s+PROC", Options))
                 {
                     CreateProcedure(sql);
-                }
-                else
-                {
-                    foreach (var statement in TSqlTranslator.Split(sql))
-                    {
-                        RunStatement(statement, parameters, results);
-                    }
+                    return;
                 }
 
-                return (results, null);
-            }
-            catch (Exception ex)
-            {
-                return (results, ex);
-            }
+                foreach (var statement in TSqlTranslator.Split(sql))
+                {
+                    RunStatement(statement, parameters, results);
+                }
+            });
         }
 
         /// <summary>
@@ -70,10 +62,18 @@ namespace SqlServerStandIn
         /// </summary>
         public (List<Result>, Exception) ExecuteProcedure(string name, List<Parameter> parameters)
         {
+            return Collect(results => CallProcedure(name, parameters, results));
+        }
+
+        /// <summary>
+        /// The results the work gave until it ended, and the error it ended with, if any.
+        /// </summary>
+        private static (List<Result>, Exception) Collect(Action<List<Result>> work)
+        {
             var results = new List<Result>();
             try
             {
-                CallProcedure(name, parameters, results);
+                work(results);
                 return (results, null);
             }
             catch (Exception ex)
