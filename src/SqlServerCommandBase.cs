@@ -813,16 +813,19 @@ namespace QuaraNo.Orm.SqlServer
                     }
                     else
                     {
-                        if (qi.Value != null && qi.Value is bool)
+                        // An expression value is no parameter: the branch below renders it.
+                        if (qi.Value is SqlExpression)
+                            paramName = null;
+                        else if (qi.Value != null && qi.Value is bool)
                             paramName = AddParameter(command, mdf, ConvertValue.To<bool>(qi.Value) ? 1 : 0);
                         else
                             paramName = AddParameter(command, mdf, qi.Value);
 
-                        if (qi is Condition condition1 &&
+                        if (paramName != null && qi is Condition condition1 &&
                             (format = condition1.ValueFormat) != null)
                         {
                             // ValueFormat wraps the parameter name, e.g. "LOWER({0})" gives
-                            // LOWER(@par3). It takes priority over expression rendering.
+                            // LOWER(@par3); an expression value's format is applied below.
                             sb.Append(string.Format(format, paramName));
                         }
                         else if (qi.Value is SqlExpression)

@@ -1581,12 +1581,13 @@ namespace QuaraNo.Orm.SqlServer
                     throw result.Ex ?? new Exception(result.Error);
                 }
             }
-            finally
+            catch
             {
                 foreach (var index in indexes)
                 {
                     ((SqlServerIndexes)this.Indexes).Add(imdt, index);
                 }
+                throw;
             }
 
             return result;

@@ -120,6 +120,13 @@ namespace QuaraNo.Orm.SqlServer.Tests
         }
 
         [Fact]
+        public void ConditionsCompareWithAnExpressionValue()
+        {
+            var cap = new SqlExpression("cap", typeof(int)).IfNull(t.ParentId, 100);
+            Assert.Equal(["Ann"], Names(new Query().SetTable(t.Person).AddCondition(new Condition(t.Age, ConditionType.LowerThan, cap))));
+        }
+
+        [Fact]
         public void JoinsPickTheTableNotYetInTheQuery()
         {
             var keyFirst = new Query().SetTable(t.Person).AddCondition(new Condition(t.PetName, ConditionType.EqualTo, "Kit"));

@@ -88,10 +88,8 @@ namespace QuaraNo.Orm.SqlServer.Tests
             Assert.True(provider.MetaDataFieldRename(conn, t.Person, t.Age, "Years").OK);
             Assert.Equal(["Id", "Name", "Years", "ParentId", "Nick"], ReadBack().Select(f => f.Name));
 
-            provider.Indexes.Drop(t.Person, t.Person.Indexes[0]);
-            t.Person.Indexes.Clear();
-            Assert.True(provider.MetaDataDropField(conn, t.Person, t.ParentId).OK);
-            var fields = new MetaDataFieldCollection { t.Name, nick };
+            Assert.True(provider.MetaDataDropField(conn, t.Person, nick).OK);
+            var fields = new MetaDataFieldCollection { t.Name, t.ParentId };
             Assert.True(provider.MetaDataDropField(conn, t.Person, fields).OK);
             Assert.Equal(["Id", "Years"], ReadBack().Select(f => f.Name));
         }
