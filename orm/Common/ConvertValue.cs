@@ -28,7 +28,7 @@ namespace QuaraNo.Common
                 return null;
             }
 
-            var target = Nullable.GetUnderlyingType(type) ?? type;
+            var target = type.NormalizeFieldType();
             if (target.IsInstanceOfType(value))
             {
                 return value;

@@ -86,7 +86,7 @@ namespace SqlServerStandIn
                     Run("INSERT INTO \"INFORMATION_SCHEMA.COLUMNS\" VALUES (@db, 'dbo', @table, @column, @position, @default, @nullable, @type, @length, @octets, @precision, @radix, @scale, @datetime, NULL, NULL, @charset, NULL)",
                         ("@db", db), ("@table", name), ("@column", column[1]), ("@position", (long)column[0] + 1), ("@default", column[4]),
                         ("@nullable", (long)column[3] == 0 && (long)column[5] == 0 ? "YES" : "NO"), ("@type", dataType), ("@length", length),
-                        ("@octets", length is > 0 && dataType.StartsWith('n') ? length * 2 : length), ("@precision", precision),
+                        ("@octets", Octets(dataType, length)), ("@precision", precision),
                         ("@radix", precision == null ? null : dataType == "float" ? 2 : 10), ("@scale", scale), ("@datetime", dataType == "datetime" ? 3 : null),
                         ("@charset", isText ? (dataType.StartsWith('n') ? "UNICODE" : "iso_1") : null));
                 }
@@ -151,7 +151,7 @@ namespace SqlServerStandIn
             var (dataType, length, precision, scale) = TypeOf(type);
             Run("INSERT INTO \"standin.procedure_parameters\" VALUES (@db, 'dbo', @procedure, @name, @position, @direction, 0, NULL, 1, NULL, @length, @octets, @precision, @scale, NULL, @type, @type)",
                 ("@db", db), ("@procedure", procedure), ("@name", name), ("@position", position), ("@direction", direction), ("@length", length),
-                ("@octets", length is > 0 && dataType.StartsWith('n') ? length * 2 : length), ("@precision", precision), ("@scale", scale), ("@type", dataType));
+                ("@octets", Octets(dataType, length)), ("@precision", precision), ("@scale", scale), ("@type", dataType));
         }
 
         /// <summary>
@@ -174,6 +174,14 @@ namespace SqlServerStandIn
                 "nvarchar" or "varchar" or "nchar" or "char" => (type, first ?? 1, null, null),
                 _ => (type, null, null, null),
             };
+        }
+
+        /// <summary>
+        /// The bytes a text of that length takes: two a character for the N types.
+        /// </summary>
+        private static int? Octets(string dataType, int? length)
+        {
+            return length is > 0 && dataType.StartsWith('n') ? length * 2 : length;
         }
 
         private sealed record ProcedureParameter(string Name, string Type, bool Output, string Default);
