@@ -44,9 +44,9 @@ namespace QuaraNo.Orm.SqlServer
 				var value = fv?.Value;
 				
 				// Ordinary columns are always written. Key or automatic columns are written only
-				// when their value is dirty and not a data-source value. A key or automatic column
-				// with no value entry dereferences a null fv here.
-				if ((!imdf.PrimaryKey && !imdf.Automatically) || (fv.IsDirty && !IsDataSourceValue(fv)))
+				// when their value is dirty and not a data-source value; with no value entry they
+				// are left out.
+				if ((!imdf.PrimaryKey && !imdf.Automatically) || (fv != null && fv.IsDirty && !IsDataSourceValue(fv)))
 				{
 					// The counter puts the separator before every column but the first, in both
 					// lists at once.

@@ -217,6 +217,7 @@ namespace QuaraNo.Orm.SqlServer
 
 					sql.Append(")");
 					sql.Append(" AS ").Append(Quote(coalesce_field.Name));
+					map.Add(coalesce_field.Name, field);
 
 					continue;
 				}
@@ -274,12 +275,12 @@ namespace QuaraNo.Orm.SqlServer
 					switch (fieldWithConversion.Conversion)
 					{
 						case FieldConversion.IsNull:
-							sql.AppendFormat("({0} IS NULL)", Quote(field, true)).Append(" as ").Append(alias_name);
+							sql.AppendFormat("CASE WHEN {0} IS NULL THEN 1 ELSE 0 END", Quote(field, true)).Append(" as ").Append(alias_name);
 							map.Add(alias_name, field);
 							continue;
 
 						case FieldConversion.IsNotNull:
-							sql.AppendFormat("({0} IS NOT NULL)", Quote(field, true)).Append(" as ").Append(alias_name);
+							sql.AppendFormat("CASE WHEN {0} IS NOT NULL THEN 1 ELSE 0 END", Quote(field, true)).Append(" as ").Append(alias_name);
 							map.Add(alias_name, field);
 							continue;
 

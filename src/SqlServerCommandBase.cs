@@ -73,7 +73,7 @@ namespace QuaraNo.Orm.SqlServer
             if (field is iMetaDataAliasField)
                 return string.Format("[{0}]", field.Name);
 
-            if (field.Parent != null)
+            if (strongname && field.Parent != null)
             {
                 return string.Format("[{0}].[{1}]", field.Parent.Name, field.Name);
             }
@@ -335,10 +335,10 @@ namespace QuaraNo.Orm.SqlServer
                         switch (fieldWithConversion.Conversion)
                         {
                             case FieldConversion.IS_NULL:
-                                s.AppendFormat("({0} IS NULL)", fieldWithConversion.StrongName);
+                                s.AppendFormat("CASE WHEN {0} IS NULL THEN 1 ELSE 0 END", fieldWithConversion.StrongName);
                                 break;
                             case FieldConversion.IS_NOT_NULL:
-                                s.AppendFormat("({0} IS NOT NULL)", fieldWithConversion.StrongName);
+                                s.AppendFormat("CASE WHEN {0} IS NOT NULL THEN 1 ELSE 0 END", fieldWithConversion.StrongName);
                                 break;
                             case FieldConversion.ONLY_DATE:
                                 s.AppendFormat("CONVERT(date, {0})", fieldWithConversion.StrongName);
@@ -740,9 +740,8 @@ namespace QuaraNo.Orm.SqlServer
             {
                 if (qi.ConditionType == ConditionType.ISNOTNULL || qi.ConditionType == ConditionType.ISNULL)
                 {
-                    // For IS NULL and IS NOT NULL, the field is wrapped as "(field = 1 || NULL)"
-                    // before the operator.
-                    sb.Append("(").Append(Quote(mdf, true)).Append(" = 1 || NULL)")
+                    // For IS NULL and IS NOT NULL, the field itself comes before the operator.
+                    sb.Append(Quote(mdf, true))
                         .Append(ConditionTypeToString(qi.ConditionType));
                 }
                 else if (qi is Condition condition && (format = condition.FieldFormat) != null)
@@ -798,7 +797,7 @@ namespace QuaraNo.Orm.SqlServer
                         else
                         {
                             // A text value such as "1,2,3" is split on commas and each piece is
-                            // converted to the field type. An empty list renders as "()".
+                            // converted to the field type.
                             string[] split = qi.Value.ToString().BreakIntoSegments(',');
                             foreach (string loc in split)
                             {
@@ -809,6 +808,9 @@ namespace QuaraNo.Orm.SqlServer
                                 sb.Append(paramName);
                             }
                         }
+                        // An empty list is a subquery with no rows: IN matches no row, NOT IN every row.
+                        if (cnt == 0 && !(qi.Value is SqlExpression))
+                            sb.Append("SELECT NULL WHERE 1 = 0");
                         sb.Append(")");
                     }
                     else
@@ -890,9 +892,9 @@ namespace QuaraNo.Orm.SqlServer
 
                     if (ConExpr.ConditionNeedsAdditionalValue(ConExpr.ConditionType))
                     {
-                        // The parameter type comes from the value's runtime type, so a null value
-                        // fails here when a value is required.
-                        var paramName = AddParameter(command, ConExpr.Value.GetType(), ConExpr.Value);
+                        // The parameter type comes from the value's runtime type; a null value is
+                        // sent as a database null.
+                        var paramName = AddParameter(command, ConExpr.Value?.GetType() ?? typeof(object), ConExpr.Value);
                         sb.Append(paramName);
                     }
                 }
@@ -1038,10 +1040,10 @@ namespace QuaraNo.Orm.SqlServer
             switch (conversion.Conversion)
             {
                 case FieldConversion.IS_NULL:
-                    builder.AppendFormat("({0} IS NULL)", conversion.StrongName);
+                    builder.AppendFormat("CASE WHEN {0} IS NULL THEN 1 ELSE 0 END", conversion.StrongName);
                     break;
                 case FieldConversion.IS_NOT_NULL:
-                    builder.AppendFormat("({0} IS NOT NULL)", conversion.StrongName);
+                    builder.AppendFormat("CASE WHEN {0} IS NOT NULL THEN 1 ELSE 0 END", conversion.StrongName);
                     break;
                 case FieldConversion.ONLY_DATE:
                     builder.AppendFormat("CONVERT(date, {0})", conversion.StrongName);
@@ -1056,7 +1058,7 @@ namespace QuaraNo.Orm.SqlServer
             StringBuilder builder = new StringBuilder();
             foreach (var clause in clauses)
             {
-                if (builder.Length > 0) builder.Append(", ");
+                if (builder.Length > 0 && !(clause is DBNull)) builder.Append(", ");
                 // Non-object clause values such as numbers and strings fall to the default branch
                 // and become parameters.
                 switch (Type.GetTypeCode(clause.GetType()))
@@ -1102,8 +1104,7 @@ namespace QuaraNo.Orm.SqlServer
 
                         break;
                     case TypeCode.Empty:
-                    // Null-like clauses add nothing, but the ", " has already been appended, so
-                    // they leave an empty slot in the list.
+                    // Null-like clauses add nothing, and no ", " is appended for them.
                     case TypeCode.DBNull:
                         break;
                     default:

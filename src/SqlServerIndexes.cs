@@ -109,8 +109,9 @@ namespace QuaraNo.Orm.SqlServer
         {
             if (_provider.DisableSchemaUpdates)
                 throw new OrmNotAllowedToUpdateSchemaException();
-            // This connection is not disposed here.
-            return Add(_provider.DbConnection, mdt, index);
+            // The provider connection is disposed once the index has been added.
+            using var conn = _provider.DbConnection;
+            return Add(conn, mdt, index);
         }
 
         /// <summary>

@@ -44,8 +44,8 @@ namespace QuaraNo.Orm.SqlServer
                         break;
                 }
             }
-            // Null and DBNull are passed through as they are.
-            parameters!.AddWithValue(key, value);
+            // Null is sent as DBNull, a database null.
+            parameters!.AddWithValue(key, value ?? DBNull.Value);
         }
     }
 }

@@ -414,6 +414,7 @@ namespace QuaraNo.Orm.SqlServer
             var select = new SqlSelectCommand(this, query);
             using (var cmd = select.BuildCommand())
             {
+                this.UpdateCommandTimeout(connection, cmd, commandTimeout);
                 cmd.Connection = (SqlConnection)connection;
 
                 if (connection.State != ConnectionState.Open)
@@ -938,12 +939,12 @@ namespace QuaraNo.Orm.SqlServer
                 command.Connection = (SqlConnection)connection;
                 this.UpdateCommandTimeout(connection, command, commandTimeout);
 
-                // SQL server returns last insert id by using 'Select @@Identity'
-                // and that needs to be added to the query.
+                // SQL server returns this insert's id by using 'Select SCOPE_IDENTITY()'
+                // (not a trigger's) and that needs to be added to the query.
                 var pk = metaData.PrimaryKey;
                 if (pk != null && pk.Automatically && pk.GetDefault == null)
                 {
-                    command.CommandText += "; SELECT @@IDENTITY";
+                    command.CommandText += "; SELECT SCOPE_IDENTITY()";
                     useIdentity = true;
                 }
                 if (connection.State != ConnectionState.Open)
@@ -960,7 +961,7 @@ namespace QuaraNo.Orm.SqlServer
 
                 object id = command.ExecuteScalar();
 
-                if (useIdentity)
+                if (useIdentity && values[metaData.PrimaryKey] != null)
                 {
                     // ok, write the identity value to dictionary/entity..
                     var field = values[metaData.PrimaryKey];
@@ -1194,6 +1195,11 @@ namespace QuaraNo.Orm.SqlServer
                     {
                         newField.Length = length;
                     }
+                    else if (row[DataLength].ToString() == "-1")
+                    {
+                        // An unlimited length, such as VARCHAR(MAX), reads as -1.
+                        newField.Length = MaxLengthText;
+                    }
                     else if (UInt64.TryParse(row[DataPrecision].ToString(), out length))
                     {
                         newField.Length = length;
@@ -1318,8 +1324,8 @@ namespace QuaraNo.Orm.SqlServer
             if (metaData.Count > 0)
             {
                 var sb = new StringBuilder()
-                    .Append("CREATE TABLE ")
-                    .Append(metaData.Name).Append(" (");
+                    .Append("CREATE TABLE [")
+                    .Append(metaData.Name).Append("] (");
 
                 int f = 0;
                 foreach (var field in metaData)
@@ -1489,7 +1495,8 @@ namespace QuaraNo.Orm.SqlServer
             }
 
             var exec = ExecuteQuery(conn, "alter table [" + mdt.Name + "] add " + GetSqlField(field));
-            mdt.Add(field);
+            if (exec.OK)
+                mdt.Add(field);
 
             return exec;
         }
@@ -1540,6 +1547,14 @@ namespace QuaraNo.Orm.SqlServer
             }
             catch (Exception ex)
             {
+                // The alter failed, so the column is as it was: its indexes go back.
+                if (!result.OK)
+                {
+                    foreach (var index in indexes)
+                    {
+                        ((SqlServerIndexes)this.Indexes).Add(imdt, index);
+                    }
+                }
                 result.OK = false;
                 result.Error = ex.Message;
                 result.Ex = ex;
@@ -1699,7 +1714,7 @@ namespace QuaraNo.Orm.SqlServer
                     sb.Append("TINYINT");
                     break;
                 case TypeCode.Decimal:
-                    sb.Append("DECIMAL");
+                    sb.Append("DECIMAL(38,10)");
                     break;
                 case TypeCode.Double:
                 case TypeCode.Single:

@@ -39,11 +39,6 @@ public static class iDBProviderExtensions
                 // Sixty seconds is used in place of the SqlCommand default of thirty.
                 command.CommandTimeout = 60;
 
-                if (provider.Settings.DebugSql)
-                {
-                    provider.DebugCommand(command);
-                }
-
                 //If parameters supplied create the parameters and add them to the command
                 if (!parameters.IsEmpty())
                 {
@@ -53,6 +48,11 @@ public static class iDBProviderExtensions
                         // would produce a name with two of them.
                         command.Parameters.AddWithValue("@" + param.Key, param.Value);
                     }
+                }
+
+                if (provider.Settings.DebugSql)
+                {
+                    provider.DebugCommand(command);
                 }
 
                 using (SqlDataAdapter sda = new SqlDataAdapter())

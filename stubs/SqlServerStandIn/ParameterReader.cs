@@ -38,8 +38,13 @@ namespace SqlServerStandIn
             while (_p < payload.Length && payload[_p] != 0x80 && payload[_p] != 0xFF)
             {
                 string name = Unicode(payload[_p++] * 2);
-                _p++; // status flags
-                parameters.Add(new Parameter(name, Value()));
+                // A parameter sent with the default-value flag (a null value) is not supplied.
+                bool supplied = (payload[_p++] & 0x02) == 0;
+                var value = Value();
+                if (supplied)
+                {
+                    parameters.Add(new Parameter(name, value));
+                }
             }
 
             return parameters;

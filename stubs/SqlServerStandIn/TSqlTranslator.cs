@@ -12,6 +12,8 @@ namespace SqlServerStandIn
             // The catalog views are temporary tables whose names hold the schema and the dot.
             (new Regex(@"\b(INFORMATION_SCHEMA|sys)\.(\w+)", Options), "\"$1.$2\""),
             (new Regex(@"@@IDENTITY\b", Options), "last_insert_rowid()"),
+            // SQLite's last insert id is already the statement's own, not a trigger's.
+            (new Regex(@"\bSCOPE_IDENTITY\s*\(\s*\)", Options), "last_insert_rowid()"),
             (new Regex(@"\bISNULL\s*\(", Options), "IFNULL("),
             (new Regex(@"\bCONVERT\s*\(\s*date\s*,", Options), "date("),
             (new Regex(@"\bAS\s+N?VARCHAR\s*\(\s*MAX\s*\)", Options), "AS TEXT"),

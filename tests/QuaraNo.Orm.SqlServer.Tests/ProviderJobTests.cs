@@ -104,6 +104,7 @@ namespace QuaraNo.Orm.SqlServer.Tests
             provider.FetchWithCallback(conn, null, query, (index, row) => rows.Add([index, row[t.Name], row[count], row[orphan]]));
 
             Assert.Equal([[0, "Ann", 2, true], [1, "Bob", 1, false], [2, "Cid", 0, false]], rows);
+            Assert.Contains("CASE WHEN [Person].[ParentId] IS NULL THEN 1 ELSE 0 END as _fld3", provider.CreateSelectCommand(query).CommandText);
         }
 
         [Fact]
@@ -111,12 +112,13 @@ namespace QuaraNo.Orm.SqlServer.Tests
         {
             var label = new SqlExpression("label", typeof(string)).Concat(t.Name, " is ", t.Age);
             var query = new Query().SetTable(t.Person).AddCondition(new Condition(t.Name, ConditionType.EqualTo, "Ann"));
-            query.Fields.Add(label);
+            var parentOrAge = new MetaDataCoalesceField("parentOrAge", t.ParentId, t.Age);
+            query.Fields.AddRange([label, parentOrAge]);
             var labels = new List<object>();
 
-            provider.FetchWithCallback(conn, null, query, (index, row) => labels.Add(row[label]));
+            provider.FetchWithCallback(conn, null, query, (index, row) => labels.AddRange([row[label], row[parentOrAge]]));
 
-            Assert.Equal(["Ann is 70"], labels);
+            Assert.Equal(["Ann is 70", 70], labels);
         }
 
         [Fact]
@@ -124,6 +126,18 @@ namespace QuaraNo.Orm.SqlServer.Tests
         {
             var cap = new SqlExpression("cap", typeof(int)).IfNull(t.ParentId, 100);
             Assert.Equal(["Ann"], Names(new Query().SetTable(t.Person).AddCondition(new Condition(t.Age, ConditionType.LowerThan, cap))));
+        }
+
+        [Fact]
+        public void ConditionsTestForNullAndForEmptyLists()
+        {
+            Assert.Equal(["Ann"], Names(new Query().SetTable(t.Person).AddCondition(new Condition(t.ParentId, ConditionType.IsNull, null))));
+            Assert.Equal(["Bob", "Cid"], Names(new Query().SetTable(t.Person).AddCondition(new Condition(t.ParentId, ConditionType.IsNotNull, null))));
+
+            var none = new Query().SetTable(t.Person).AddCondition(new Condition(t.Age, ConditionType.In, Array.Empty<int>()));
+            Assert.Empty(Names(none));
+            Assert.DoesNotContain("()", provider.CreateSelectCommand(none).CommandText);
+            Assert.Equal(["Ann", "Bob", "Cid"], Names(new Query().SetTable(t.Person).AddCondition(new Condition(t.Age, ConditionType.NotIn, ""))));
         }
 
         [Fact]
@@ -246,6 +260,7 @@ namespace QuaraNo.Orm.SqlServer.Tests
             var read = provider.FetchEntity<Sample>(conn, null, query);
 
             Assert.Equal([1L, .. values], read.Values.Select(v => v.Value));
+            Assert.Equal(10, Convert.ToInt32(new SqlServer().GetTableDescription(conn, "Sample").Select("COLUMN_NAME = 'Money'")[0]["NUMERIC_SCALE"]));
         }
 
         [Fact]
@@ -280,7 +295,8 @@ namespace QuaraNo.Orm.SqlServer.Tests
         {
             Assert.True(provider.ExecuteQuery(conn, "DELETE FROM Pet").OK);
             Assert.True(provider.ExecuteQuery(conn, "INSERT INTO Pet (PersonId, Name) VALUES (@owner, @name)", new Dictionary<string, object> { { "@owner", 1 }, { "@name", "Max" } }).OK);
-            Assert.Equal(["Max"], provider.FetchListSingleField<string>(conn, null, t.PetName, new Query().SetTable(t.Pet)));
+            Assert.True(provider.ExecuteQuery(conn, "INSERT INTO Pet (PersonId, Name) VALUES (@owner, @name)", new Dictionary<string, object> { { "@owner", 1 }, { "@name", null } }).OK);
+            Assert.Equal(["Max", null], provider.FetchListSingleField<string>(conn, null, t.PetName, new Query().SetTable(t.Pet)));
 
             var failed = provider.ExecuteQuery(conn, "DELETE FROM NoSuchTable");
             Assert.False(failed.OK);

@@ -81,6 +81,10 @@ namespace QuaraNo.Orm.SqlServer.Tests
             provider.Indexes.Add(t.Person, t.Person.Indexes[0]);
             nick.Length = 80;
             Assert.True(provider.MetaDataAlterField(conn, t.Person, nick).OK);
+            // An alter that fails, here for a row with no nick, keeps the field's index.
+            provider.ExecuteQuery(conn, "INSERT INTO Person (Name) VALUES ('Eve')");
+            nick.NotNull = true;
+            Assert.False(provider.MetaDataAlterField(conn, t.Person, nick).OK);
             var altered = ReadBack();
             Assert.Equal(80UL, altered["Nick"].Length);
             Assert.NotNull(altered.Indexes["ix_nick"]);
@@ -142,6 +146,11 @@ namespace QuaraNo.Orm.SqlServer.Tests
             Assert.False(provider.Indexes.Drop(conn, t.Person, key).OK);
             Assert.False(provider.Indexes.Drop(conn, t.Person, indexes[0]).OK);
             Assert.Equal(5, provider.GetIndexes(conn, t.Person).Count);
+
+            // The overload without a connection gives its own back: one pooled connection serves both.
+            var pooled = new SqlServerProvider { Settings = new ProviderSettings { ConnectionString = provider.Settings.ConnectionString + ";Max Pool Size=1;Connect Timeout=2" } };
+            Assert.True(pooled.Indexes.Add(t.Person, Index("ix_one", eMetaDataIndexType.REGULAR, t.Age)).OK);
+            Assert.True(pooled.Indexes.Add(t.Person, Index("ix_two", eMetaDataIndexType.REGULAR, t.ParentId)).OK);
         }
 
         [Fact]
@@ -156,6 +165,9 @@ namespace QuaraNo.Orm.SqlServer.Tests
             Assert.False(provider.CompareFields(t.Name, table["Name"]));
             Assert.False(provider.CompareFields(t.Age, table["ParentId"]));
             Assert.True(provider.CompareFields(t.PersonId, table["ParentId"]));
+            var notes = new MetaDataField("Notes", typeof(string)) { Length = 10000 };
+            Assert.True(provider.MetaDataAddField(conn, t.Person, notes).OK);
+            Assert.True(provider.CompareFields(notes, ReadBack()["Notes"]));
 
             Assert.Equal(typeof(int), provider.NormalizeFieldTypeForCompare(new MetaDataField("b", typeof(bool))));
             Assert.Equal(typeof(long), provider.NormalizeFieldTypeForCompare(new MetaDataField("u", typeof(ulong?))));

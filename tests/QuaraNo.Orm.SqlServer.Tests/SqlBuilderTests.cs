@@ -39,6 +39,10 @@ namespace QuaraNo.Orm.SqlServer.Tests
 
             Assert.Equal("INSERT INTO [Person] ([Person].[Name], [Person].[Age], [Person].[ParentId]) VALUES (@par0, @par1, null)", command.CommandText);
             Assert.Equal(new object[] { "Ann", 30 }, command.Parameters.Cast<SqlParameter>().Select(p => p.Value));
+
+            // A collection with no entry for the key leaves the key out.
+            var partial = new FieldValueCollection { row.Values[TestTables.Shared.Name] };
+            Assert.Equal("INSERT INTO [Person] ([Person].[Name], [Person].[Age], [Person].[ParentId]) VALUES (@par0, null, null)", new SqlInsertCommand(provider, TestTables.Shared.Person, partial).BuildCommand().CommandText);
         }
 
         [Fact]
