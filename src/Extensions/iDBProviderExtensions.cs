@@ -45,8 +45,8 @@ public static class iDBProviderExtensions
                     foreach (var param in parameters)
                     {
                         // Keys are given without the @ prefix; a key that already starts with @
-                        // would produce a name with two of them.
-                        command.Parameters.AddWithValue("@" + param.Key, param.Value);
+                        // would produce a name with two of them. A null value is sent as DBNull.
+                        command.Parameters.AddWithValue("@" + param.Key, param.Value ?? DBNull.Value);
                     }
                 }
 

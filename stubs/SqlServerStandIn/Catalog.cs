@@ -248,6 +248,11 @@ namespace SqlServerStandIn
             {
                 var argument = arguments.FirstOrDefault(a => string.Equals(a.Name, formals[i], StringComparison.OrdinalIgnoreCase))
                     ?? (i < arguments.Count && arguments[i].Name == null ? arguments[i] : null);
+                if (argument == null && declared != null && declared[i].Default == null)
+                {
+                    throw new InvalidOperationException($"Procedure or function '{name}' expects parameter '{formals[i]}', which was not supplied.");
+                }
+
                 bound.Add(new Parameter(formals[i], argument != null ? argument.Value : Literal(declared?[i].Default, [])));
             }
 

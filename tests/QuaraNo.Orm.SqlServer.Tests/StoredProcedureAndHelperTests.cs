@@ -35,6 +35,7 @@ namespace QuaraNo.Orm.SqlServer.Tests
             Assert.Equal(2, ds.Tables.Count);
             Assert.Equal(["Bob", "Ann"], ds.Tables[0].Rows.Cast<DataRow>().Select(r => r["Name"]));
             Assert.Equal([10], ds.Tables[1].Rows.Cast<DataRow>().Select(r => r["Age"]));
+            Assert.Empty(provider.ExecuteStoredProcedure("PeopleOlderThan", new Dictionary<string, object> { { "age", null } }).Tables[0].Rows);
             Assert.Throws<SqlException>(() => provider.ExecuteStoredProcedure("NoSuchProcedure", null));
         }
 
