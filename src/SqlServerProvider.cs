@@ -1444,6 +1444,13 @@ namespace QuaraNo.Orm.SqlServer
                     return typeof(Int64);
                 case TypeCode.Boolean:
                     return typeof(Int32);
+                // FLOAT, TINYINT and NVARCHAR read back as double, byte and string.
+                case TypeCode.Single:
+                    return typeof(Double);
+                case TypeCode.SByte:
+                    return typeof(Byte);
+                case TypeCode.Char:
+                    return typeof(String);
                 default:
                     return fieldType;
             }

@@ -166,8 +166,12 @@ namespace QuaraNo.Orm.SqlServer.Tests
             Assert.False(provider.CompareFields(t.Age, table["ParentId"]));
             Assert.True(provider.CompareFields(t.PersonId, table["ParentId"]));
             var notes = new MetaDataField("Notes", typeof(string)) { Length = 10000 };
+            var ratio = new MetaDataField("Ratio", typeof(float));
             Assert.True(provider.MetaDataAddField(conn, t.Person, notes).OK);
-            Assert.True(provider.CompareFields(notes, ReadBack()["Notes"]));
+            Assert.True(provider.MetaDataAddField(conn, t.Person, ratio).OK);
+            var added = ReadBack();
+            Assert.True(provider.CompareFields(notes, added["Notes"]));
+            Assert.True(provider.CompareFields(ratio, added["Ratio"]));
 
             Assert.Equal(typeof(int), provider.NormalizeFieldTypeForCompare(new MetaDataField("b", typeof(bool))));
             Assert.Equal(typeof(long), provider.NormalizeFieldTypeForCompare(new MetaDataField("u", typeof(ulong?))));
