@@ -1,15 +1,3 @@
-global using System.ComponentModel;
-global using System.Data.Common;
-global using System.Data.SqlClient;
-global using System.Diagnostics;
-global using System.Diagnostics.CodeAnalysis;
-global using System.Reflection;
-global using System.Runtime.Versioning;
-global using System.Text;
-global using System.Threading.Tasks;
-global using QuaraNo.Orm;
-global using QuaraNo.Orm.Exceptions;
-
 namespace QuaraNo.Orm.SqlServer
 {
     /// <summary>
