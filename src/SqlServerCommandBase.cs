@@ -177,26 +177,23 @@ namespace QuaraNo.Orm.SqlServer
                             break;
                     }
 
-                    QueryJoin qj;
                     // Subquery joins are tested first and end the iteration, so they never reach
                     // the condition or column-pair branches.
-                    if ((qj = query as QueryJoin) != null)
+                    if (query is QueryJoin qj)
                     {
                         RenderQueryJoin(command, sql, qj);
                         continue;
                     }
 
-                    IQueryConditionJoin qci = query as IQueryConditionJoin;
-                    if (qci != null)
+                    if (query is IQueryConditionJoin qci)
                     {
                         var table = qci.Table;
 
-                        if (table is MetaDataAliasTable)
+                        if (table is MetaDataAliasTable aliasTable)
                         {
-                            var tmp = (MetaDataAliasTable)table;
                             // An alias table renders as "[RealTable] AliasName". Conditions then
                             // refer to the alias.
-                            sql.Append(Quote(tmp.AliasedTable)).Append(" ").Append(tmp.Name);
+                            sql.Append(Quote(aliasTable.AliasedTable)).Append(" ").Append(aliasTable.Name);
                         }
                         else
                         {
@@ -213,17 +210,15 @@ namespace QuaraNo.Orm.SqlServer
                         continue;
                     }
 
-                    Join join;
-                    if ((join = query as Join) != null)
+                    if (query is Join join)
                     {
                         // Either column may belong to the table already in the FROM clause. The
                         // other column's table is the one being joined.
                         var jointable = before.Contains(join.Column1.Parent) ? join.Column2.Parent : join.Column1.Parent;
 
-                        if (jointable is MetaDataAliasTable)
+                        if (jointable is MetaDataAliasTable aliasJoinTable)
                         {
-                            var t = (MetaDataAliasTable)jointable;
-                            sql.Append(Quote(t.AliasedTable)).Append(" ").Append(t.Name).Append(" ");
+                            sql.Append(Quote(aliasJoinTable.AliasedTable)).Append(" ").Append(aliasJoinTable.Name).Append(" ");
                         }
                         else
                         {
@@ -570,11 +565,11 @@ namespace QuaraNo.Orm.SqlServer
         {
             // Names are "@par" plus the current parameter count, e.g. @par0, @par1. They are
             // unique only while parameters are only ever added to the command.
-            string name = string.Format("{1}par{0}", command.Parameters.Count, '@');
+            string name = $"@par{command.Parameters.Count}";
 
             // Unwrapping happens after the type is chosen, so a FieldValue's declared type still
             // wins over its inner value's type.
-            if (value is FieldValue) value = ((FieldValue)value).Value;
+            if (value is FieldValue fieldValue) value = fieldValue.Value;
 
             // Only a declared type of exactly System.Enum matches here, not a concrete enum type.
             // Such values are stored as their integer value.
@@ -697,7 +692,7 @@ namespace QuaraNo.Orm.SqlServer
         /// Compile a Condition element into a SQL Server condition string
         /// </summary>
         /// <param name="command">SqlCommand to append variables to</param>
-        /// <param name="qi">Condition as Iquery_Filter</param>
+        /// <param name="qi">The condition to render</param>
         /// <returns>Condition String</returns>
         protected string ParseCondition(SqlCommand command, ICondition qi)
         {
@@ -708,7 +703,7 @@ namespace QuaraNo.Orm.SqlServer
         /// Compile a Condition element into a SQL Server condition string
         /// </summary>
         /// <param name="command">SqlCommand to append variables to</param>
-        /// <param name="qi">Condition as Iquery_Filter</param>
+        /// <param name="qi">The condition to render</param>
         /// <param name="ForceCaseInsensitive">Force a Case sensitivity</param>
         /// <returns>Condition String</returns>
         protected string ParseCondition(SqlCommand command, ICondition qi, bool ForceCaseInsensitive)
@@ -722,18 +717,18 @@ namespace QuaraNo.Orm.SqlServer
             // part entirely.
             bool conditionNeedsValue = qi.ConditionNeedsAdditionalValue(qi.ConditionType);
 
-            if (conditionNeedsValue && qi.Value is ConditionValueFieldReference)
+            if (conditionNeedsValue && qi.Value is ConditionValueFieldReference reference)
             {
                 sb.Append(Quote(mdf, true))
                     .Append(ConditionTypeToString(qi.ConditionType))
-                    .Append(Quote(((ConditionValueFieldReference)qi.Value).Field, strongname: true));
+                    .Append(Quote(reference.Field, strongname: true));
             }
-            else if (conditionNeedsValue && qi.Value is ConditionValueExpression)
+            else if (conditionNeedsValue && qi.Value is ConditionValueExpression valueExpression)
             {
                 sb.Append(Quote(mdf, true))
                     .Append(ConditionTypeToString(qi.ConditionType))
                     .Append("(")
-                    .Append(((ConditionValueExpression)qi.Value).ValueExpression)
+                    .Append(valueExpression.ValueExpression)
                     .Append(")");
             }
             else
@@ -767,18 +762,18 @@ namespace QuaraNo.Orm.SqlServer
 
                         // An expression inside IN is rendered as-is, so it must itself yield a
                         // list or subquery.
-                        if (qi.Value is SqlExpression)
+                        if (qi.Value is SqlExpression listExpression)
                         {
-                            paramName = RenderSqlExpression(command, qi.Value as SqlExpression);
+                            paramName = RenderSqlExpression(command, listExpression);
                             if (qi is Condition cond &&
                                 (format = cond.ValueFormat) != null)
                                 sb.Append(string.Format(format, paramName));
                             else
                                 sb.Append(paramName);
                         }
-                        else if (!(qi.Value is string) && qi.Value is System.Collections.IEnumerable)
+                        else if (!(qi.Value is string) && qi.Value is System.Collections.IEnumerable list)
                         {
-                            foreach (object loc in (System.Collections.IEnumerable)qi.Value)
+                            foreach (object loc in list)
                             {
                                 if (cnt++ > 0)
                                 {
@@ -818,8 +813,8 @@ namespace QuaraNo.Orm.SqlServer
                         // An expression value is no parameter: the branch below renders it.
                         if (qi.Value is SqlExpression)
                             paramName = null;
-                        else if (qi.Value != null && qi.Value is bool)
-                            paramName = AddParameter(command, mdf, ConvertValue.To<bool>(qi.Value) ? 1 : 0);
+                        else if (qi.Value is bool flag)
+                            paramName = AddParameter(command, mdf, flag ? 1 : 0);
                         else
                             paramName = AddParameter(command, mdf, qi.Value);
 
@@ -830,9 +825,9 @@ namespace QuaraNo.Orm.SqlServer
                             // LOWER(@par3); an expression value's format is applied below.
                             sb.Append(string.Format(format, paramName));
                         }
-                        else if (qi.Value is SqlExpression)
+                        else if (qi.Value is SqlExpression expression)
                         {
-                            paramName = RenderSqlExpression(command, qi.Value as SqlExpression);
+                            paramName = RenderSqlExpression(command, expression);
 
                             if (qi is Condition cond &&
                                 (format = cond.ValueFormat) != null)
@@ -857,9 +852,9 @@ namespace QuaraNo.Orm.SqlServer
             sb.Append(Quote(cfe.MetaDataField, true)).Append(ConditionTypeToString(cfe.ConditionType));
             // The right-hand side is either a computed expression or a second column, which allows
             // column-to-column comparisons without parameters.
-            if (cfe.MetaDataFieldEqual is SqlExpression)
+            if (cfe.MetaDataFieldEqual is SqlExpression expression)
             {
-                var expr = RenderSqlExpression(command, cfe.MetaDataFieldEqual as SqlExpression);
+                var expr = RenderSqlExpression(command, expression);
                 sb.Append(expr);
             }
             else
@@ -873,18 +868,18 @@ namespace QuaraNo.Orm.SqlServer
         protected string ParseConditionExpression(SqlCommand command, ConditionExpression ConExpr)
         {
             StringBuilder sb = new StringBuilder();
-            if (ConExpr.Value is ConditionValueExpression && ConExpr.Field == null)
+            if (ConExpr.Value is ConditionValueExpression wholeExpression && ConExpr.Field == null)
             {
-                sb.Append(((ConditionValueExpression)ConExpr.Value).ValueExpression);
+                sb.Append(wholeExpression.ValueExpression);
             }
             else
             {
-                if (ConExpr.Value is ConditionValueExpression && ConExpr.ConditionNeedsAdditionalValue(ConExpr.ConditionType))
+                if (ConExpr.Value is ConditionValueExpression valueExpression && ConExpr.ConditionNeedsAdditionalValue(ConExpr.ConditionType))
                 {
                     // Field is appended through its ToString, not Quote, so it is emitted as
                     // given.
                     sb.Append(ConExpr.Field).Append(ConditionTypeToString(ConExpr.ConditionType))
-                        .Append("(" + ((ConditionValueExpression)ConExpr.Value).ValueExpression + ")");
+                        .Append("(" + valueExpression.ValueExpression + ")");
                 }
                 else
                 {
@@ -917,15 +912,15 @@ namespace QuaraNo.Orm.SqlServer
                 // Item kinds other than the four below are skipped and add no text.
                 if (t == typeof(SqlExpression.SqlExpressionIfNull))
                 {
-                    builder.Append(IfNull(command, (object[])vie.Values));
+                    builder.Append(IfNull(command, vie.Values));
                 }
                 else if (t == typeof(SqlExpression.SqlExpressionConcat))
                 {
-                    builder.Append(Concat(command, (object[])vie.Values));
+                    builder.Append(Concat(command, vie.Values));
                 }
                 else if (t == typeof(SqlExpression.SqlExpressionAddValue))
                 {
-                    builder.Append(AddValue(command, (object[])vie.Values));
+                    builder.Append(AddValue(command, vie.Values));
                 }
                 else if (t == typeof(SqlExpression.SqlExpressionNow))
                 {
