@@ -72,10 +72,10 @@ namespace QuaraNo.Orm.SqlServer
 		/// </summary>
 		virtual protected string AddField(SqlCommand command, iMetaDataField imdf, object value, StringBuilder fieldStr, StringBuilder valueStr)
 		{
-			if (value is FieldValueExpression)
+			if (value is FieldValueExpression expression)
 			{
 				fieldStr.Append(Quote(imdf, true));
-				valueStr.Append(((FieldValueExpression)value).Expression);
+				valueStr.Append(expression.Expression);
 			}
 			else if (value is SqlExpression sqlExpression)
 			{

@@ -61,10 +61,10 @@ namespace QuaraNo.Orm.SqlServer
 			// takes rows whose child field equals the previous row's parent field. The anchor's
 			// extra condition is appended with AND, and the recursive step's with WHERE.
 			sql.AppendLine("WITH ancestor AS (")
-				.AppendLine($"\tSELECT {Quote(parentAlias, selectedField)} as {"sl_fld"}, {Quote(parentAlias, parentField)} as {key_field_name}, {Quote(parentAlias, childField)} as {"pk_fld"} FROM {Quote(parentField.Parent)} as {parentAlias} WHERE {Quote(keyField)} = {param}")
+				.AppendLine($"\tSELECT {Quote(parentAlias, selectedField)} as sl_fld, {Quote(parentAlias, parentField)} as {key_field_name}, {Quote(parentAlias, childField)} as pk_fld FROM {Quote(parentField.Parent)} as {parentAlias} WHERE {Quote(keyField)} = {param}")
 					.AppendLine($"{ParseConditionsWithAliasToSql(command, additionalCondition, parentAliased)}")
 				.AppendLine("\tUNION ALL")
-				.AppendLine($"\tSELECT {Quote(childAlias, selectedField)} as {"sl_fld"}, {Quote(childAlias, parentField)} as {key_field_name}, {Quote(childAlias, childField)} as {"pk_fld"}")
+				.AppendLine($"\tSELECT {Quote(childAlias, selectedField)} as sl_fld, {Quote(childAlias, parentField)} as {key_field_name}, {Quote(childAlias, childField)} as pk_fld")
 				.AppendLine($"\tFROM {Quote(childField.Parent)} {childAlias}")
 				.AppendLine($"\tINNER JOIN ancestor {join_alias}")
 				.AppendLine($"\t\tON {Quote(join_alias, key_field_name)}={Quote(childAlias, childField)}")
@@ -127,16 +127,14 @@ namespace QuaraNo.Orm.SqlServer
 
 		virtual protected string ParseConditionToString(SqlCommand command, ICondition conditions)
 		{
-			if (conditions is ConditionCollection)
+			if (conditions is ConditionCollection collection)
 			{
-				return ParseConditions(command, (ConditionCollection)conditions);
+				return ParseConditions(command, collection);
 			}
 
-			if ((ICondition)conditions != null)
+			if (conditions != null)
 			{
-				ICondition c = (ICondition)conditions;
-
-				return ParseCondition(command, c);
+				return ParseCondition(command, conditions);
 			}
 
 			return null;

@@ -84,10 +84,8 @@ namespace QuaraNo.Orm.SqlServer
 
 			// An alias table is rendered as the real table followed by its alias name, without
 			// quoting the alias.
-			if (Query.Table is MetaDataAliasTable)
+			if (Query.Table is MetaDataAliasTable table)
 			{
-				var table = (MetaDataAliasTable)Query.Table;
-				
 				sql.Append(" FROM ").Append(Quote(table.AliasedTable)).Append(" ").Append(table.Name).Append(" ");
 			}
 			else
@@ -119,7 +117,7 @@ namespace QuaraNo.Orm.SqlServer
 			// HAVING
 			condition_str = ParseConditions(command, Query.Having);
 
-			if (!string.IsNullOrEmpty(condition_str) && condition_str.Length > 0)
+			if (!string.IsNullOrEmpty(condition_str))
 			{
 				sql.Append(" HAVING ").Append(condition_str);
 			}
@@ -232,9 +230,7 @@ namespace QuaraNo.Orm.SqlServer
 						sql.Append("(");
 					}
 
-					string expString = expression.ValueExpression;
-
-					sql.Append(expString);
+					sql.Append(expression.ValueExpression);
 
 					if (isSubQuery)
 					{
@@ -383,7 +379,7 @@ namespace QuaraNo.Orm.SqlServer
 					{
 						sql.AppendFormat("CAST({0} AS VARCHAR(MAX))", Quote(field, true)).Append(" as ").Append(alias_name);
 					}
-					else if (field.FieldType == typeof(string) && field.FieldType == typeof(string) && field.Length > 8000)
+					else if (field.FieldType == typeof(string) && field.Length > 8000)
 					{
 						sql.AppendFormat("CAST({0} AS VARCHAR(MAX))", Quote(field, true)).Append(" as ").Append(alias_name);
 					}
@@ -411,8 +407,8 @@ namespace QuaraNo.Orm.SqlServer
 		{
 			// Match conditions get inline rendering, and anything else is wrapped in a one-item
 			// collection.
-			if (condition is ConditionMatch) {
-				return ParseMatchCondition(cm, condition as ConditionMatch, true);
+			if (condition is ConditionMatch match) {
+				return ParseMatchCondition(cm, match, true);
 			}
 
 			return ParseConditions(cm, new ConditionCollection(condition));

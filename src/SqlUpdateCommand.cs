@@ -28,7 +28,7 @@ namespace QuaraNo.Orm.SqlServer
             int fieldCounter = 0;
             // When the provider does not allow primary key updates, primary key fields are left
             // out of the SET list even if they are dirty.
-            bool primaryKeyFields = !_provider.Features.PrimaryKeyUpdateAllowed;
+            bool skipPrimaryKeyFields = !_provider.Features.PrimaryKeyUpdateAllowed;
             sql.Append("UPDATE ").Append(Quote(Query.Table));
             if (Query.Joins != null && Query.Joins.Count > 0)
                 sql.Append(" ").Append(ParseJoin(command, Query.Table, Query.Joins));
@@ -38,7 +38,7 @@ namespace QuaraNo.Orm.SqlServer
             foreach (var fv in Values!)
             {
                 var imdf = fv.MetaData;
-                if (fv.IsDirty && !(imdf.PrimaryKey && primaryKeyFields))
+                if (fv.IsDirty && !(imdf.PrimaryKey && skipPrimaryKeyFields))
                 {
                     // The separator goes before every field but the first, so two dirty fields
                     // give "a=@p1, b=@p2".
