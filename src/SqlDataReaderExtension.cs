@@ -58,7 +58,7 @@ namespace QuaraNo.Orm.SqlServer
                 {
                     case DateTimeKind.Unspecified:
                     case DateTimeKind.Utc:
-                        value = DateTime.SpecifyKind((DateTime)value, DateTimeKind.Local);
+                        value = DateTime.SpecifyKind(dt, DateTimeKind.Local);
                         break;
                 }
             }

@@ -19,10 +19,10 @@ namespace QuaraNo.Orm.SqlServer
                 connection.Open();
             var result = new List<string>();
             var dt = ((SqlConnection)connection).GetSchema("Tables");
-            var columnNAME = dt.Columns.IndexOf("TABLE_NAME");
+            var tableNameColumn = dt.Columns.IndexOf("TABLE_NAME");
             foreach (DataRow r in dt.Rows)
             {
-                result.Add(r.As<string>(columnNAME)!);
+                result.Add(r.As<string>(tableNameColumn)!);
             }
             return result;
         }

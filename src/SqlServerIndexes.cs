@@ -268,8 +268,7 @@ namespace QuaraNo.Orm.SqlServer
                 }
                 catch (Exception ex)
                 {
-                    // The format skips argument 0, so the null argument is never shown.
-                    _provider.Log(string.Format("Drop index {2} on {3} failed: {1}", null, ex.Message, index.Name, imdt.Name));
+                    _provider.Log($"Drop index {index.Name} on {imdt.Name} failed: {ex.Message}");
                     // Errors are returned in the result instead of being thrown.
                     result.OK = false;
                     result.Error = ex.Message;

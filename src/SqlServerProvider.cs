@@ -148,14 +148,14 @@ namespace QuaraNo.Orm.SqlServer
             par.Fields = new MetaDataFieldCollection();
             par.Fields.Add(field);
             par.OrderBy = null;
-            var query2 = Query.Create(par);
+            var countQuery = Query.Create(par);
 
-            using (var cmd = new SqlSelectCommand(this, query2).BuildCommand())
+            using (var cmd = new SqlSelectCommand(this, countQuery).BuildCommand())
             {
                 this.UpdateCommandTimeout(connection, cmd, commandTimeout);
                 cmd.CommandText = string.Format("select count(*) from ({0}) willowtmpcntquery", cmd.CommandText);
                 cmd.Connection = (SqlConnection)connection;
-                if (query2.SqlDebug || this.Settings.DebugSql)
+                if (countQuery.SqlDebug || this.Settings.DebugSql)
                 {
                     this.DebugCommand(cmd);
                 }
@@ -481,9 +481,7 @@ namespace QuaraNo.Orm.SqlServer
                 conn.Open();
             }
 
-            var result = this.ExecuteQuery(conn, "COMMIT TRANSACTION");
-
-            return result;
+            return this.ExecuteQuery(conn, "COMMIT TRANSACTION");
         }
 
         public ProviderResult TransactionRollback(IDbConnection conn)
@@ -557,24 +555,21 @@ namespace QuaraNo.Orm.SqlServer
         /// <returns></returns>
         public virtual DateTime TableModifiedDateTime(IDbConnection conn, iMetaDataTable metadata)
         {
-            using (var cmd = new SqlCommand())
+            var result = metadata.LastUpdateTime;
+
+            if (this.ValidateLastModifiedDbIndexUsageStats(conn, metadata, ref result))
             {
-                var result = metadata.LastUpdateTime;
-
-                if (this.ValidateLastModifiedDbIndexUsageStats(conn, metadata, ref result))
-                {
-                    return result;
-                }
-
-                if (this.TestChangeTable(conn, metadata, ref result))
-                {
-                    return result;
-                }
-
-                this.ValidateLastModifiedFromIndex(conn, metadata, ref result);
-
                 return result;
             }
+
+            if (this.TestChangeTable(conn, metadata, ref result))
+            {
+                return result;
+            }
+
+            this.ValidateLastModifiedFromIndex(conn, metadata, ref result);
+
+            return result;
         }
 
         public virtual bool TestChangeTable(IDbConnection conn, iMetaDataTable metadata, ref DateTime result)
@@ -931,10 +926,10 @@ namespace QuaraNo.Orm.SqlServer
         {
             SetDefaultValues(metaData, values);
 
-            var query = new SqlInsertCommand(this, metaData, values);
+            var insert = new SqlInsertCommand(this, metaData, values);
 
             bool useIdentity = false;
-            using (var command = query.BuildCommand())
+            using (var command = insert.BuildCommand())
             {
                 command.Connection = (SqlConnection)connection;
                 this.UpdateCommandTimeout(connection, command, commandTimeout);
@@ -965,7 +960,7 @@ namespace QuaraNo.Orm.SqlServer
                 {
                     // ok, write the identity value to dictionary/entity..
                     var field = values[metaData.PrimaryKey];
-                    if (values[metaData.PrimaryKey].isNull)
+                    if (field.isNull)
                     {
                         field.SetValueAsType(id);
                         field.IsDirty = false;
@@ -1330,7 +1325,6 @@ namespace QuaraNo.Orm.SqlServer
                 int f = 0;
                 foreach (var field in metaData)
                 {
-                    var pk = field.PrimaryKey;
                     if (f++ > 0)
                     {
                         sb.Append(",\n");
@@ -1467,8 +1461,6 @@ namespace QuaraNo.Orm.SqlServer
                 throw new OrmFieldNameNotAllowedException(newName);
             }
 
-            ProviderResult result = new ProviderResult(false);
-
             string sql = "EXEC sp_rename @par0, @par1, 'COLUMN'";
             var parameters = new Dictionary<string, object>
             {
@@ -1494,8 +1486,6 @@ namespace QuaraNo.Orm.SqlServer
             {
                 throw new OrmFieldNameNotAllowedException(field);
             }
-            ProviderResult result = new ProviderResult(false);
-
             if(mdt.Contains(field.Name))
             {
                 return MetaDataAlterField(conn, mdt, field);
@@ -1533,7 +1523,7 @@ namespace QuaraNo.Orm.SqlServer
 
             foreach (var index in indexes)
             {
-                ((SqlServerIndexes)this.Indexes).Drop(imdt, index);
+                this.Indexes.Drop(imdt, index);
             }
 
             try
@@ -1549,7 +1539,7 @@ namespace QuaraNo.Orm.SqlServer
 
                 foreach (var index in indexes)
                 {
-                    ((SqlServerIndexes)this.Indexes).Add(imdt, index);
+                    this.Indexes.Add(imdt, index);
                 }
             }
             catch (Exception ex)
@@ -1559,7 +1549,7 @@ namespace QuaraNo.Orm.SqlServer
                 {
                     foreach (var index in indexes)
                     {
-                        ((SqlServerIndexes)this.Indexes).Add(imdt, index);
+                        this.Indexes.Add(imdt, index);
                     }
                 }
                 result.OK = false;
@@ -1591,7 +1581,7 @@ namespace QuaraNo.Orm.SqlServer
 
             foreach (var index in indexes)
             {
-                ((SqlServerIndexes)this.Indexes).Drop(imdt, index);
+                this.Indexes.Drop(imdt, index);
             }
 
             try
@@ -1607,7 +1597,7 @@ namespace QuaraNo.Orm.SqlServer
             {
                 foreach (var index in indexes)
                 {
-                    ((SqlServerIndexes)this.Indexes).Add(imdt, index);
+                    this.Indexes.Add(imdt, index);
                 }
                 throw;
             }
@@ -1621,8 +1611,6 @@ namespace QuaraNo.Orm.SqlServer
             {
                 throw new OrmNotAllowedToUpdateSchemaException();
             }
-            ProviderResult result = new ProviderResult(false);
-
             var sb = new StringBuilder();
             foreach (var field in fields)
             {
@@ -1686,7 +1674,6 @@ namespace QuaraNo.Orm.SqlServer
 
             Type fieldType = MetadatafieldToFieldType(field);
 
-            bool fieldIsNull = field.FieldType.IsNullable() ? true : !field.NotNull;
             bool canIdentity = this.FieldIsNumber(fieldType);
 
             switch (Type.GetTypeCode(fieldType))
@@ -1695,17 +1682,17 @@ namespace QuaraNo.Orm.SqlServer
                 case TypeCode.String:
                     if (field.Length <= MaxLengthNVarchar)
                     {
-                        sb.AppendFormat($"NVARCHAR({field.Length}) COLLATE Latin1_General_CI_AI ");
+                        sb.Append($"NVARCHAR({field.Length}) COLLATE Latin1_General_CI_AI ");
                     }
                     else
                     {
                         if (field.Length <= MaxLengthVarchar)
                         {
-                            sb.AppendFormat($"VARCHAR({field.Length}) COLLATE Latin1_General_CI_AI ");
+                            sb.Append($"VARCHAR({field.Length}) COLLATE Latin1_General_CI_AI ");
                         }
                         else
                         {
-                            sb.AppendFormat("VARCHAR(MAX) COLLATE Latin1_General_CI_AI ");
+                            sb.Append("VARCHAR(MAX) COLLATE Latin1_General_CI_AI ");
                         }
                     }
 

@@ -38,11 +38,6 @@ namespace QuaraNo.Common
             return Nullable.GetUnderlyingType(type) ?? type;
         }
 
-        public static bool IsNullable(this Type type)
-        {
-            return Nullable.GetUnderlyingType(type) != null;
-        }
-
         public static bool HasInterface(this Type type, Type interfaceType)
         {
             return interfaceType.IsAssignableFrom(type);
